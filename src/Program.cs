@@ -422,7 +422,7 @@ internal sealed class MainForm : Form
             request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
-            await using var metadataStream = await response.Content.ReadAsStreamAsync();
+            using var metadataStream = await response.Content.ReadAsStreamAsync();
             using var metadata = await JsonDocument.ParseAsync(metadataStream);
             var root = metadata.RootElement;
             if (!root.TryGetProperty("version", out var versionElement) ||
@@ -470,8 +470,8 @@ internal sealed class MainForm : Form
                     using var installerResponse = await client.GetAsync(installerUri, HttpCompletionOption.ResponseHeadersRead);
                     installerResponse.EnsureSuccessStatusCode();
                     var total = installerResponse.Content.Headers.ContentLength;
-                    await using (var source = await installerResponse.Content.ReadAsStreamAsync())
-                    await using (var destination = new FileStream(installerPath!, FileMode.Create, FileAccess.Write, FileShare.None))
+                    using (var source = await installerResponse.Content.ReadAsStreamAsync())
+                    using (var destination = new FileStream(installerPath!, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         var buffer = new byte[64 * 1024];
                         long received = 0;
@@ -493,7 +493,7 @@ internal sealed class MainForm : Form
                         }
                     }
                     prompt.SetProgress(null, "Verificando a integridade do instalador…", UpdatePhase.Verify);
-                    await using (var verificationStream = File.OpenRead(installerPath!))
+                    using (var verificationStream = File.OpenRead(installerPath!))
                     {
                         // Convert.ToHexString returns uppercase, so a lowercase hash in the
                         // metadata still matches.
@@ -833,5 +833,24 @@ internal sealed class MainForm : Form
         var result = MessageBox.Show(this, "Este computador precisa do Microsoft Edge WebView2 Runtime para abrir o SolvoTor.\n\nDeseja abrir a pÃ¡gina oficial da Microsoft para instalar esse componente?", "Componente necessÃ¡rio", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
         if (result == DialogResult.Yes)
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://developer.microsoft.com/microsoft-edge/webview2/") { UseShellExecute = true });
+    }
+}
+
+internal static class Program
+{
+    /// <summary>
+    /// The installer starts the app with --updated after an update and with --installed after a
+    /// fresh install. --preview-update MODE opens only the update dialogs.
+    /// </summary>
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        var preview = Array.IndexOf(args, "--preview-update");
+        if (preview >= 0)
+            Application.Run(new UpdatePreviewRunner(preview + 1 < args.Length ? args[preview + 1] : "prompt"));
+        else
+            Application.Run(new MainForm(args.Contains("--updated"), args.Contains("--installed")));
     }
 }
