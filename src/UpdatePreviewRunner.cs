@@ -57,7 +57,7 @@ internal sealed class UpdatePreviewRunner : Form
 
     private void StartProgress()
     {
-        _prompt?.BeginProgress();
+        _prompt?.StartPreviewProgress();
         _percent = 0;
         _finishing = false;
         // Replacing the timer keeps a repeated install request from running two simulations.
