@@ -44,7 +44,7 @@ done
 # --- local CA and server certificate (made once) ---------------------------------------------------
 if [ ! -f "$STATE/server.pem" ] || [ ! -f "$STATE/ca.pem" ]; then
   say "making local CA and server certificate in $STATE"
-  openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -subj "/CN=SolvoTor Stand-in Local CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -subj "/CN=SolvoTor Stand-in Local CA $(date +%s)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout "$STATE/ca.key" -out "$STATE/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -sha256 -subj "/CN=portal.example" \
@@ -55,7 +55,8 @@ if [ ! -f "$STATE/server.pem" ] || [ ! -f "$STATE/ca.pem" ]; then
   openssl x509 -req -sha256 -days 825 -in "$STATE/server.csr" -CA "$STATE/ca.pem" -CAkey "$STATE/ca.key" \
     -CAcreateserial -extfile "$STATE/server.ext" -out "$STATE/server.pem" 2>/dev/null
 fi
-# Mono only trusts its own store (~/.config/.mono/new-certs); add the CA there.
+# Mono only trusts its own store (~/.config/.mono/new-certs); add the CA there. Its name is new
+# each time: cert-sync does not take a CA whose name is already in the store.
 cert-sync --quiet --user "$STATE/ca.pem" >/dev/null
 # The system store too (curl, xdg-open'd tools), when possible.
 if command -v update-ca-certificates >/dev/null && [ -w /usr/local/share/ca-certificates ] &&
