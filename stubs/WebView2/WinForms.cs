@@ -40,6 +40,13 @@ public class WebView2 : Control
 
     public void NavigateToString(string htmlContent) => CoreWebView2?.NavigateToString(htmlContent);
 
+    // The text wraps at the view's width, so a hidden view that is shown later lays it out again.
+    protected override void OnResize(EventArgs e)
+    {
+        base.OnResize(e);
+        Render();
+    }
+
     internal void Render()
     {
         if (CoreWebView2 is not { } core) return;

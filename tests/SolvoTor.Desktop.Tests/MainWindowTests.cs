@@ -4,13 +4,15 @@ using static SolvoTor.Desktop.Tests.Ui;
 
 namespace SolvoTor.Desktop.Tests;
 
-public class MainWindowTests
+public class MainWindowTests : IDisposable
 {
     public MainWindowTests()
     {
         Setting("InstallDir", null);
         Setting("ZoomFactor", null);
     }
+
+    public void Dispose() => Setting("ZoomFactor", null);
 
     [Fact]
     public void StartLoadsThePanel()

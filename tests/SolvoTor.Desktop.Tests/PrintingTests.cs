@@ -4,9 +4,11 @@ using static SolvoTor.Desktop.Tests.Ui;
 
 namespace SolvoTor.Desktop.Tests;
 
-public class PrintingTests
+public class PrintingTests : IDisposable
 {
     public PrintingTests() => Setting("InstallDir", null);
+
+    public void Dispose() => Setting("PrinterName", null);
 
     [Fact]
     public void PrinterDialogPrintsATestPageAndSavesTheQueue()
