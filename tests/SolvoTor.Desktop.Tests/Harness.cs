@@ -1,9 +1,9 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
-using System.Drawing;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,10 +11,9 @@ using Xunit;
 namespace SolvoTor.Desktop.Tests;
 
 /// <summary>
-/// Runs a form on the one UI thread of the test run (Mono's WinForms async continuations all go
-/// to the first UI thread) and lets the test thread act on it. A hidden host form keeps the
-/// message loop alive and turns the app's Application.Exit into a count. Run with the stand-ins
-/// from stubs/setup.sh up.
+/// Runs the forms on one UI thread for the whole test run, as in the app, and lets the test
+/// thread act on them. A hidden host form keeps the message loop alive and turns the app's
+/// Application.Exit into a count. Run with the stand-ins from stubs/setup.sh up.
 /// </summary>
 internal sealed class Ui : IDisposable
 {
@@ -71,7 +70,7 @@ internal sealed class Ui : IDisposable
     public static Ui Start(bool updated = false, bool installed = false)
     {
         var ui = new Ui(() => new MainForm(updated, installed));
-        if (!updated && !installed) { try { ui.Until(() => ui.Status == "Conectado ao SolvoTor"); } catch { throw new Exception(ui.Status + "/" + ui.Do(() => ui.Panel.Source + "/" + string.Join("|", All(ui.Panel).Select(c => c.Text)))); } }
+        if (!updated && !installed) ui.Until(() => ui.Status == "Conectado ao SolvoTor");
         return ui;
     }
 
