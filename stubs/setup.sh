@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Sets up the stand-ins for running SolvoTor Desktop on Linux (Mono + Xvfb). Safe to run again.
 # - Portal + WhatsApp Web stand-in: stubs/portal/server.py, HTTPS on 127.0.0.1:443, /etc/hosts lines,
-#   a local CA (trusted by Mono via `cert-sync --user`, and by the system store) and server cert.
+#   a local CA (trusted by Mono via `cert-sync --user`) and server cert.
 # - Installer stand-in: stubs/installer/Installer.cs -> www/portal.example/app/solvotor/SolvoTor-Setup.exe,
 #   plus latest.json next to it (sha256 computed from that file).
 # - Printer: cupsd + cups-pdf queue "PDF" (default queue).
@@ -58,12 +58,6 @@ fi
 # Mono only trusts its own store (~/.config/.mono/new-certs); add the CA there. Its name is new
 # each time: cert-sync does not take a CA whose name is already in the store.
 cert-sync --quiet --user "$STATE/ca.pem" >/dev/null
-# The system store too (curl, xdg-open'd tools), when possible.
-if command -v update-ca-certificates >/dev/null && [ -w /usr/local/share/ca-certificates ] &&
-   ! cmp -s "$STATE/ca.pem" /usr/local/share/ca-certificates/solvotor-stub-ca.crt; then
-  cp "$STATE/ca.pem" /usr/local/share/ca-certificates/solvotor-stub-ca.crt
-  update-ca-certificates >/dev/null 2>&1 || say "warning: update-ca-certificates failed"
-fi
 
 # --- installer stand-in and latest.json --------------------------------------------------------------
 EXE="$APPDIR/SolvoTor-Setup.exe"
