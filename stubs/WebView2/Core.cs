@@ -50,7 +50,7 @@ public class CoreWebView2
         await Task.Yield();
         if (navigation != _navigation) return;
         Show("about:blank", html);
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
+        Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(true));
     }
 
     public void PostWebMessageAsJson(string webMessageAsJson)
@@ -94,19 +94,19 @@ public class CoreWebView2
         {
             var call = Regex.Match(href, @"^javascript:\s*chrome\.webview\.postMessage\((.*)\)\s*;?\s*$", RegexOptions.Singleline);
             if (call.Success)
-                WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Address, call.Groups[1].Value));
+                Raise(WebMessageReceived, new CoreWebView2WebMessageReceivedEventArgs(Address, call.Groups[1].Value));
             return;
         }
         if (!Uri.TryCreate(new Uri(Address), href, out var target)) return;
         if (!newWindow) { Navigate(target.ToString()); return; }
         // A popup that no handler takes is not opened: the stand-in has no second window.
-        NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(target.ToString()));
+        Raise(NewWindowRequested, new CoreWebView2NewWindowRequestedEventArgs(target.ToString()));
     }
 
     private async Task LoadAsync(string uri, int? historyIndex)
     {
         var starting = new CoreWebView2NavigationStartingEventArgs(uri);
-        NavigationStarting?.Invoke(this, starting);
+        Raise(NavigationStarting, starting);
         if (starting.Cancel) return;
         var navigation = ++_navigation;
         bool success;
@@ -137,7 +137,7 @@ public class CoreWebView2
             _index++;
         }
         Show(uri, html);
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(success));
+        Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(success));
     }
 
     private async Task DownloadAsync(HttpResponseMessage response)
@@ -147,11 +147,21 @@ public class CoreWebView2
         var folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads");
         var body = await response.Content.ReadAsByteArrayAsync();
         var args = new CoreWebView2DownloadStartingEventArgs(Path.Combine(folder, name));
-        DownloadStarting?.Invoke(this, args);
+        Raise(DownloadStarting, args);
         await args.Deferred;
         if (args.Cancel) return;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args.ResultFilePath))!);
         File.WriteAllBytes(args.ResultFilePath, body);
+    }
+
+    /// <summary>
+    /// Raises an event that the page caused. The real control raises these from the browser, where an
+    /// exception from the app's handler stays; here it stays too and is written to standard error.
+    /// </summary>
+    private void Raise<T>(EventHandler<T>? handler, T args)
+    {
+        try { handler?.Invoke(this, args); }
+        catch (Exception error) { Console.Error.WriteLine($"WebView2: the {typeof(T).Name} handler failed: {error.GetBaseException().Message}"); }
     }
 
     private void Show(string address, string html)

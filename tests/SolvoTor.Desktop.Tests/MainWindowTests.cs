@@ -83,8 +83,10 @@ public class MainWindowTests : IDisposable
     {
         using var ui = Start();
         ui.Do(() => Click(ui.Panel, "Site externo"));
-        var popup = Record.Exception(() => ui.Do(() => Click(ui.Panel, "Ajuda em nova janela")));
-        Assert.IsType<System.ComponentModel.Win32Exception>(popup?.GetBaseException());
+        ui.Do(() => Click(ui.Panel, "Ajuda em nova janela"));
+        var (popup, opened) = ui.Do(() => Raise<CoreWebView2NewWindowRequestedEventArgs>(ui.Panel.CoreWebView2!, "NewWindowRequested", "https://example.net/ajuda"));
+        Assert.True(popup.Handled);
+        Assert.True(opened);
         Thread.Sleep(500);
         Assert.Equal("https://portal.example/", ui.Do(() => ui.Panel.Source!.ToString()));
     }
