@@ -11,6 +11,7 @@ public class WebView2 : Control
     private readonly Label _address = new() { Dock = DockStyle.Top, Height = 24, Padding = new Padding(6, 4, 6, 0), BackColor = Color.FromArgb(240, 240, 240), UseMnemonic = false };
     private readonly FlowLayoutPanel _page = new() { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(12), BackColor = Color.White };
     private double _zoomFactor = 1.0;
+    private Font? _font;
 
     public WebView2()
     {
@@ -53,7 +54,9 @@ public class WebView2 : Control
         _address.Text = core.Address;
         _page.SuspendLayout();
         foreach (var old in _page.Controls.Cast<Control>().ToArray()) old.Dispose();
-        var font = new Font(FontFamily.GenericSansSerif, (float)(10 * _zoomFactor));
+        // The old labels are gone, so their font goes too; Render runs on every resize.
+        _font?.Dispose();
+        var font = _font = new Font(FontFamily.GenericSansSerif, (float)(10 * _zoomFactor));
         var width = Math.Max(200, _page.ClientSize.Width - 40);
         _page.Controls.Add(new Label { Text = CoreWebView2.PlainText(core.Html), AutoSize = true, MaximumSize = new Size(width, 0), Font = font, UseMnemonic = false });
         foreach (var (text, href, newWindow) in CoreWebView2.Links(core.Html))
