@@ -94,9 +94,9 @@ internal sealed class UpdateProgressBar : Control
             _offset += _indeterminate ? 7f : 4f;
         }
 
-        // Once the 90 px sheen has fully passed the right edge, it restarts off the left side and
-        // pauses 38 ticks, about 0.6 s.
-        if (_offset > Width + 90)
+        // Once the 90 px sheen, or the indeterminate block 30% of the width wide, has fully passed
+        // the right edge, it restarts off the left side and pauses 38 ticks, about 0.6 s.
+        if (_offset > Width + (_indeterminate ? Width * 0.30f : 90))
         {
             _offset = -90;
             _pauseTicks = 38;

@@ -74,9 +74,13 @@ internal sealed class ZoomSettingsPopup : Form
                 onSelect(zoom);
                 Close();
             };
+            button.Disposed += (_, _) => button.Font.Dispose();
             optionsPanel.Controls.Add(button);
         }
 
+        // A control does not free a font set on it, so each font made here goes with its control.
+        title.Disposed += (_, _) => title.Font.Dispose();
+        help.Disposed += (_, _) => help.Font.Dispose();
         Controls.Add(optionsPanel);
         Controls.Add(help);
         Controls.Add(title);
