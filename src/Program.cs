@@ -205,9 +205,9 @@ internal sealed class MainForm : Form
     {
         using var settings = Registry.CurrentUser.OpenSubKey(@"Software\SolvoTor");
         var current = settings?.GetValue("PrinterName") as string;
-        var def = new PrinterSettings().PrinterName;
+        var defaultPrinter = new PrinterSettings().PrinterName;
         var installed = PrinterSettings.InstalledPrinters.Cast<string>().ToArray();
-        using var dialog = new PrinterSettingsDialog(installed, current, def, PrintTestPageAsync);
+        using var dialog = new PrinterSettingsDialog(installed, current, defaultPrinter, PrintTestPageAsync);
         // A printer is saved only when the dialog returns OK with a non-blank name.
         if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(dialog.SelectedPrinterName)) {
             using var write = Registry.CurrentUser.CreateSubKey(@"Software\SolvoTor");

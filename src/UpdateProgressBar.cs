@@ -158,9 +158,9 @@ internal sealed class UpdateProgressBar : Control
         if (SystemInformation.UIEffectsEnabled && !_indeterminate && _pauseTicks <= 0)
         {
             var sheen = new RectangleF(_offset - 90, rect.Top, 90, rect.Height);
-            using var dfb = new LinearGradientBrush(sheen, Color.FromArgb(0, 255, 255, 255), Color.FromArgb(70, 255, 255, 255), LinearGradientMode.Horizontal);
-            dfb.InterpolationColors = new ColorBlend { Colors = [Color.FromArgb(0, 255, 255, 255), Color.FromArgb(68, 255, 255, 255), Color.FromArgb(0, 255, 255, 255)], Positions = [0f, .5f, 1f] };
-            e.Graphics.FillRectangle(dfb, sheen);
+            using var sheenBrush = new LinearGradientBrush(sheen, Color.FromArgb(0, 255, 255, 255), Color.FromArgb(70, 255, 255, 255), LinearGradientMode.Horizontal);
+            sheenBrush.InterpolationColors = new ColorBlend { Colors = [Color.FromArgb(0, 255, 255, 255), Color.FromArgb(68, 255, 255, 255), Color.FromArgb(0, 255, 255, 255)], Positions = [0f, .5f, 1f] };
+            e.Graphics.FillRectangle(sheenBrush, sheen);
         }
         e.Graphics.Restore(state);
     }

@@ -537,13 +537,13 @@ internal sealed class UpdatePromptDialog : UpdateDialogBase
         // An int.MaxValue height leaves the measured height unbounded, so only the width drives
         // wrapping.
         var proposed = new Size(width, int.MaxValue);
-        var text_size = TextRenderer.MeasureText(
+        var textSize = TextRenderer.MeasureText(
             text,
             font,
             proposed,
             TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
         // Notes are never shorter than 20 px, even for a single short line.
-        return Math.Max(20, text_size.Height + 2);
+        return Math.Max(20, textSize.Height + 2);
     }
 
     private static List<string> ParseNotes(string notes) =>
