@@ -82,7 +82,7 @@ internal sealed class UpdatePhaseStrip : Control
             }
 
             var label = i switch { 0 => "Baixar", 1 => "Verificar", _ => "Instalar" };
-            var color = state < 0 || state == 0 ? UpdateDialogChrome.TextStrong : UpdateDialogChrome.TextSoft;
+            var color = state <= 0 ? UpdateDialogChrome.TextStrong : UpdateDialogChrome.TextSoft;
             using var font = new Font("Segoe UI", 8.7f, state == 0 ? FontStyle.Bold : FontStyle.Regular);
             // A 104 px box starting 52 px left of the marker centers the label under it.
             TextRenderer.DrawText(e.Graphics, label, font, new Rectangle((int)(xs[i] - 52), (int)(y + radius + 5), 104, 18), color, TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
